@@ -17,7 +17,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Colors;
 
 using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Internal.Forms;

@@ -971,6 +971,7 @@ namespace Autodesk.AutoCAD.Underlay
 						}
                         
 						// Setup updated list box
+                        ListBox.DisplayMember = "Name";
 						if (m_sheets == null)
 						{
 							ListBox.DataSource = GetSheets(filePath, m_host,
@@ -981,7 +982,6 @@ namespace Autodesk.AutoCAD.Underlay
 							ListBox.DataSource = m_sheets;
 						}
 
-                        ListBox.DisplayMember = "Name";
                         ListBox.Refresh();
                     }
                 }
@@ -1678,8 +1678,8 @@ namespace Autodesk.AutoCAD.Underlay
 				// change reloads.
 				m_bAlreadyCalledGetFile = false;  // Set this back to false so we reset for the next time through
 
-				ListBox.DataSource = m_sheets;
 				ListBox.DisplayMember = "Name";
+				ListBox.DataSource = m_sheets;
 			}
 		}
 

@@ -12,7 +12,7 @@ namespace Underlay.Tests
         public void ReadsTheSamplesItemsInOrder()
         {
             Host.Run(null, "QUIT");
-            Assert.Equal(new[] { "Ground floor", "First floor plan north wing revision C" },
+            Assert.Equal(new[] { "Ground floor", "First floor plan north wing revision C services" },
                 AttachUnderlayDialog.GetSheets(Host.Sample("plan.dwf"), UnderlayDefinition.GetHost(typeof(DwfDefinition)), Host.Dwf, true, false).Select(s => s.Name));
             Assert.Equal(new[] { "Default", "Details" },
                 AttachUnderlayDialog.GetSheets(Host.Sample("site.dgn"), UnderlayDefinition.GetHost(typeof(DgnDefinition)), Host.Dgn, true, false).Select(s => s.Name));

@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Underlay;
 using Xunit;
@@ -56,6 +61,82 @@ namespace Underlay.Tests
                 Console.SetIn(oldIn);
             }
             return output.ToString();
+        }
+
+        public static T Find<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true).Single();
+        }
+
+        /// <summary>A message box's message, else the window's title.</summary>
+        public static string Text(Form form)
+        {
+            FieldInfo message = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            return message == null ? form.Text : (string)message.GetValue(form);
+        }
+
+        /// <summary>Each control lies inside its parent, apart from its siblings, and a label's text fits its height.</summary>
+        public static void AssertLaidOut(Control parent)
+        {
+            List<Control> shown = parent.Controls.Cast<Control>().Where(c => c.Visible).ToList();
+            foreach (Control c in shown)
+            {
+                Assert.True(parent.ClientRectangle.Contains(c.Bounds), c.Name + " lies outside " + parent.Name);
+                Assert.True(!(c is Label) || c.Height >= TextRenderer.MeasureText("X", c.Font).Height, c.Name + " is too low for its text");
+                Assert.DoesNotContain(shown, o => o != c && o.Bounds.IntersectsWith(c.Bounds));
+                AssertLaidOut(c);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Runs each step, in order, on the next modal window that opens (a dialog or a message box);
+    /// a window that no step is left for is closed and fails the test.
+    /// </summary>
+    internal sealed class Dialogs : IDisposable
+    {
+        private readonly Queue<Action<Form>> m_steps;
+        private readonly HashSet<Form> m_seen = new HashSet<Form>();
+        private readonly List<string> m_unexpected = new List<string>();
+        private readonly Timer m_timer = new Timer { Interval = 50 };
+        private Exception m_failure;
+
+        public Dialogs(params Action<Form>[] steps)
+        {
+            m_steps = new Queue<Action<Form>>(steps);
+            m_timer.Tick += delegate
+            {
+                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+                if (top == null || !m_seen.Add(top))
+                    return;
+                if (m_steps.Count > 0)
+                {
+                    try
+                    {
+                        m_steps.Dequeue()(top);
+                    }
+                    catch (Exception e)
+                    {
+                        m_failure = m_failure ?? e;
+                        top.Close();
+                    }
+                }
+                else
+                {
+                    m_unexpected.Add(Host.Text(top));
+                    top.Close();
+                }
+            };
+            m_timer.Start();
+        }
+
+        public void Dispose()
+        {
+            m_timer.Dispose();
+            if (m_failure != null)
+                ExceptionDispatchInfo.Capture(m_failure).Throw();
+            Assert.Empty(m_unexpected);
+            Assert.Empty(m_steps);
         }
     }
 }

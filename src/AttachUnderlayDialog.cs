@@ -615,6 +615,8 @@ namespace Autodesk.AutoCAD.Underlay
             this.MinimizeBox = false;
             this.Name = "AttachUnderlayDialog";
             this.ShowInTaskbar = false;
+            this.KeyPreview = true;
+            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.AttachUnderlayDialog_KeyDown);
             this.groupBoxInsertionPoint.ResumeLayout(false);
             this.groupBoxInsertionPoint.PerformLayout();
             this.groupBoxRotation.ResumeLayout(false);
@@ -1057,11 +1059,9 @@ namespace Autodesk.AutoCAD.Underlay
                 do
                 {
                     n++;       
-                    // Each pass strips the previous "_<n>" suffix before appending the new one.
-                    // The suffix is one character longer once n reaches 10, and the extra n/10
-                    // characters account for that. For example "plan_9" loses 2 + 1 characters to
-                    // give "plan", then becomes "plan_10".
-                    s = s.Substring(0, s.Length - (2 + (n/10)));
+                    // Each pass strips the previous "_<n-1>" suffix, an underscore and the digits
+                    // of n-1, before appending the new one: "plan_9" gives "plan", then "plan_10".
+                    s = s.Substring(0, s.Length - (1 + (n - 1).ToString().Length));
                     s = s + "_" + n;
                     uinfo = new UnderlayFileInfo(file, s);
                 } while (undInfos.Contains(uinfo));

@@ -19,6 +19,18 @@ namespace Underlay.Tests
         public static readonly UnderlayFileDescriptor Dwf = new UnderlayFileDescriptor(typeof(DwfDefinition), typeof(DwfReference), "DWF", new[] { "dwf" });
         public static readonly UnderlayFileDescriptor Dgn = new UnderlayFileDescriptor(typeof(DgnDefinition), typeof(DgnReference), "DGN", new[] { "dgn" });
 
+        /// <summary>The keys of the active drawing's definitions of the given type.</summary>
+        public static string[] Keys(Type definitionType)
+        {
+            Database db = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                DBDictionary nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
+                DBDictionary dict = (DBDictionary)tr.GetObject(nod.GetAt(UnderlayDefinition.GetDictionaryKey(definitionType)), OpenMode.ForRead);
+                return dict.Cast<DBDictionaryEntry>().Select(e => (string)((System.Collections.DictionaryEntry)e).Key).ToArray();
+            }
+        }
+
         public static string Sample(string name)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -61,6 +73,29 @@ namespace Underlay.Tests
                 Console.SetIn(oldIn);
             }
             return output.ToString();
+        }
+
+        /// <summary>Raises a control's event through its protected On... method, as a user's action would.</summary>
+        public static void Raise(Control control, string method, EventArgs e)
+        {
+            control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null)
+                .Invoke(control, new object[] { e });
+        }
+
+        public static void Click(Form form, string button) { Find<Button>(form, button).PerformClick(); }
+
+        /// <summary>Attaches the selected sheet with the dialog's values, nothing on screen.</summary>
+        public static void OffScreenOk(Form form)
+        {
+            Find<CheckBox>(form, "checkBoxSpecifyInsertionPt").Checked = false;
+            Find<CheckBox>(form, "checkBoxSpecifyScale").Checked = false;
+            Click(form, "btn_ok");
+        }
+
+        /// <summary>Notes a message box's message and closes it.</summary>
+        public static Action<Form> Note(List<string> messages)
+        {
+            return form => { messages.Add(Text(form)); form.Close(); };
         }
 
         public static T Find<T>(Form form, string name) where T : Control
@@ -111,15 +146,21 @@ namespace Underlay.Tests
                     return;
                 if (m_steps.Count > 0)
                 {
-                    try
+                    // Posted, not run here: Mono's timer does not tick again inside its own Tick,
+                    // and a step may open another window.
+                    Action<Form> step = m_steps.Dequeue();
+                    top.BeginInvoke((Action)delegate
                     {
-                        m_steps.Dequeue()(top);
-                    }
-                    catch (Exception e)
-                    {
-                        m_failure = m_failure ?? e;
-                        top.Close();
-                    }
+                        try
+                        {
+                            step(top);
+                        }
+                        catch (Exception e)
+                        {
+                            m_failure = m_failure ?? e;
+                            top.Close();
+                        }
+                    });
                 }
                 else
                 {

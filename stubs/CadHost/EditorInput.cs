@@ -199,7 +199,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptPointResult AcquirePoint(JigPromptPointOptions options)
         {
             Point3d point = Point3d.Origin;
-            PromptResult input = Editor.ReadValue(options, null, text => Editor.TryPoint(text, out point));
+            PromptResult input = Editor.ReadValue(options, null, text => Editor.TryPoint(text, out point) ? null : Editor.Invalid);
             PromptPointResult result = new PromptPointResult(input, point);
             Result = result;
             return result;
@@ -230,9 +230,10 @@ namespace Autodesk.AutoCAD.EditorInput
                 else if (Editor.TryNumber(text, out value))
                     value *= unit;
                 else
-                    return false;
-                return !(value < 0 && (options.UserInputControls & UserInputControls.NoNegativeResponseAccepted) != 0
-                    || value == 0 && (options.UserInputControls & UserInputControls.NoZeroResponseAccepted) != 0);
+                    return Editor.Invalid;
+                return value < 0 && (options.UserInputControls & UserInputControls.NoNegativeResponseAccepted) != 0
+                    || value == 0 && (options.UserInputControls & UserInputControls.NoZeroResponseAccepted) != 0
+                    ? "\nThe value must be positive and not zero." : null;
             });
             PromptDoubleResult result = new PromptDoubleResult(input, value);
             Result = result;
@@ -246,7 +247,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public PromptResult GetKeywords(PromptKeywordOptions options)
         {
-            PromptResult input = ReadValue(options, null, text => false);
+            PromptResult input = ReadValue(options, null, text => "\nInvalid option keyword.");
             return input.Status == PromptStatus.Keyword ? new PromptResult(PromptStatus.OK, input.StringResult) : input;
         }
 
@@ -254,7 +255,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptFileNameResult GetFileNameForOpen(PromptOpenFileOptions options)
         {
             options.Message = "\n" + options.DialogCaption;
-            PromptResult input = ReadValue(options, null, text => true);
+            PromptResult input = ReadValue(options, null, text => null);
             return new PromptFileNameResult(input.Status, input.Status == PromptStatus.OK ? Path.GetFullPath(input.StringResult.Trim('"')) : null);
         }
 
@@ -268,14 +269,12 @@ namespace Autodesk.AutoCAD.EditorInput
                 long handle;
                 Entity entity = long.TryParse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out handle)
                     ? db.Find(handle) as Entity : null;
-                string reject = entity == null ? "\nNo object has that handle." : options.Reject(entity);
-                if (reject != null)
-                {
-                    Console.Write(reject);
-                    return false;
-                }
-                id = entity.ObjectId;
-                return true;
+                if (entity == null)
+                    return "\nNo entity has that handle.";
+                string reject = options.Reject(entity);
+                if (reject == null)
+                    id = entity.ObjectId;
+                return reject;
             });
             return new PromptEntityResult(input.Status, id);
         }
@@ -294,11 +293,13 @@ namespace Autodesk.AutoCAD.EditorInput
             return prompts.Result ?? new PromptResult(PromptStatus.Error, null);
         }
 
+        internal const string Invalid = "\nInvalid input.";
+
         /// <summary>
         /// Prints the prompt and reads lines until one is Enter, a keyword, Esc or text that the
-        /// accept function takes; other text is reported and asked again.
+        /// check takes (it returns null); otherwise the check's message is shown and it asks again.
         /// </summary>
-        internal static PromptResult ReadValue(PromptOptions options, string defaultText, Func<string, bool> accept)
+        internal static PromptResult ReadValue(PromptOptions options, string defaultText, Func<string, string> check)
         {
             while (true)
             {
@@ -324,9 +325,10 @@ namespace Autodesk.AutoCAD.EditorInput
                 string keyword = options.Keywords.Match(line);
                 if (keyword != null)
                     return new PromptResult(PromptStatus.Keyword, keyword);
-                if (accept(line))
+                string message = check(line);
+                if (message == null)
                     return new PromptResult(PromptStatus.OK, line);
-                Console.Write("\nInvalid input.");
+                Console.Write(message);
             }
         }
 

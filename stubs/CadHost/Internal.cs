@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace Autodesk.AutoCAD.Internal
@@ -55,6 +56,14 @@ namespace Autodesk.AutoCAD.Internal.Forms
         public int LastRightClickedColumn { get; set; }
         public int SortColumn { get; set; }
         public bool SortOnColumnClick { get; set; }
+
+        /// <summary>Passes F1 help that the list leaves unhandled on to its parent, as Windows does and Mono does not.</summary>
+        protected override void OnHelpRequested(HelpEventArgs hevent)
+        {
+            base.OnHelpRequested(hevent);
+            if (!hevent.Handled && Parent != null)
+                typeof(Control).GetMethod("OnHelpRequested", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Parent, new object[] { hevent });
+        }
     }
 
     public class ExColumnHeader : ColumnHeader

@@ -78,8 +78,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal Database Database { get; }
         internal long Handle { get; }
-
-        public bool IsNull { get { return Database == null; } }
     }
 
     public class Database

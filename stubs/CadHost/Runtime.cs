@@ -8,7 +8,6 @@ namespace Autodesk.AutoCAD.Runtime
 {
     public enum ErrorStatus
     {
-        OK = 0,
         InvalidInput = 1,
         FileNotFound = 2,
         FileAccessErr = 3,

@@ -248,6 +248,9 @@ namespace Autodesk.AutoCAD.Underlay
                     }
                 }
 
+				SavedPathToolTip.Dispose();
+				FoundInToolTip.Dispose();
+
 				if (components != null) 
 				{
 					components.Dispose();
@@ -689,7 +692,8 @@ namespace Autodesk.AutoCAD.Underlay
 			// caption. The shortened text is then appended after that caption.
 			displayRect.Inflate(-textSize.Width, 0);
 
-			TextRenderer.DrawText(Graphics.FromHwnd(label.Handle),
+			using (Graphics graphics = Graphics.FromHwnd(label.Handle))
+				TextRenderer.DrawText(graphics,
 									toDisplay,
 									label.Font,
 									displayRect,
@@ -1196,8 +1200,8 @@ namespace Autodesk.AutoCAD.Underlay
                     m_underlayFileDesc, false, true);
 
                 // This stops the SelectedIndexChanged raised by ReplaceCurrentUnderlayWith from
-                // loading the file a second time.
-                m_bAlreadyCalledGetFile = true;
+                // loading the file a second time; a file that could not be read leaves none.
+                m_bAlreadyCalledGetFile = sheets != null;
             }
             if (sheets != null)
             {
@@ -1286,8 +1290,9 @@ namespace Autodesk.AutoCAD.Underlay
             comboBoxPathType.SelectedIndex = 0;
             comboBoxName.DisplayMember = "Key";
             // This is set before DataSource and SelectedIndex, because those raise
-            // SelectedIndexChanged. The handler then uses m_sheets instead of reopening the file.
-            m_bAlreadyCalledGetFile = true;
+            // SelectedIndexChanged. The handler then uses m_sheets instead of reopening the file,
+            // when they are the first entry's: the incoming file's.
+            m_bAlreadyCalledGetFile = fileInfo.Key != null && m_sheets != null;
             comboBoxName.DataSource = list;
             comboBoxName.SelectedIndex = 0;
 			// Running the leave handler on each box normalises its designer text into current unit
@@ -1737,8 +1742,10 @@ namespace Autodesk.AutoCAD.Underlay
 			{
 				// This removes the definition created under the incoming key in two cases: when
 				// the target key already exists, or when the user picked a different file in the
-				// combo. In both cases the provisional definition is no longer needed.
-				udDict.Remove(m_IncomingKey);
+				// combo. In both cases the provisional definition is no longer needed. There is
+				// none when the key prompt was cancelled or no sheets were supplied.
+				if (m_IncomingKey != null && udDict.Contains(m_IncomingKey))
+					udDict.Remove(m_IncomingKey);
 			}
 
 			// Lastly, if we had a valid change...

@@ -195,8 +195,8 @@ namespace Autodesk.AutoCAD.Underlay
 				}
 			} while(jig.PromptState != ClipJigState.Done);
 
-			// Only Cancel restores the previous clip flag; an Error status falls through and tries
-			// to set whatever points were collected.
+			// Cancel restores the previous clip flag; an Error status falls through and tries
+			// to set whatever points were collected, and restores it if they are no boundary.
 			if (result.Status == PromptStatus.Cancel)
 			{			
 				m_Ref.IsClipped = wasClipped;
@@ -211,6 +211,7 @@ namespace Autodesk.AutoCAD.Underlay
 			catch(Autodesk.AutoCAD.Runtime.Exception)
 			{
 				m_ed.WriteMessage("\n" + LocalResources.GetString("ERR_INVALIDCLIPBOUNDARY"));
+				m_Ref.IsClipped = wasClipped;
 			}
 		}
 	}

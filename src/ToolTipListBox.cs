@@ -68,6 +68,13 @@ namespace Autodesk.AutoCAD.Underlay
 			}
 		}
 
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				tp.Dispose();
+			base.Dispose(disposing);
+		}
+
 		protected override void OnMouseDown(System.Windows.Forms.MouseEventArgs e)
 		{
 			DoToolTip(e);

@@ -46,13 +46,14 @@ namespace Autodesk.AutoCAD.Underlay
             // setup extensions filter list
             foreach( String ext in supportedExtensions )
             {
-                // Each extension gets a dot and a leading bar, so "pdf" and "dwf" build
-                // "|.pdf|.dwf"; extensions are not checked for dots or duplicates.
-                extensionsString += "|." + ext; // get list of all extensions
+                // Each extension gets a description and a pattern, each after a bar, so "dwf" of
+                // "DWF" builds "|DWF (*.dwf)|*.dwf"; extensions are not checked for dots or
+                // duplicates.
+                extensionsString += "|" + displayName + " (*." + ext + ")|*." + ext; // get list of all extensions
             }
-            // Appends an empty description followed by "*.*" as a final filter pattern, giving
-            // "|.pdf|.dwf||*.*" for the example above.
-            extensionsString += "||*.*";
+            // Appends "*.*" as description and pattern of a final filter and drops the first bar,
+            // giving "DWF (*.dwf)|*.dwf|*.*|*.*" for the example above.
+            extensionsString = (extensionsString + "|*.*|*.*").Substring(1);
 
             this.m_fileFilter = extensionsString;
 

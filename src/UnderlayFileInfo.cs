@@ -94,9 +94,8 @@ namespace Autodesk.AutoCAD.Underlay
                     // Either find the place where the 2 directories have the same value for idx > 0 or run out of
                     // directories.
                     int idx;
-                    // Starts after the shared root; element 1 is compared before the bounds, so
-                    // equal prefixes reaching the end of either array are read past its length.
-                    for (idx = 1; dbFileDirs[idx] == refFileDirs[idx] && idx < dbFileDirs.Length && idx < refFileDirs.Length; ++idx)
+                    // Starts after the shared root and compares folders only, never a file name.
+                    for (idx = 1; idx < dbFileDirs.Length - 1 && idx < refFileDirs.Length - 1 && dbFileDirs[idx] == refFileDirs[idx]; ++idx)
                     {
                     }
 

@@ -279,6 +279,7 @@ namespace Autodesk.AutoCAD.Underlay
             // The dialog keeps a transaction open the whole time; a new one is started straight
             // after commit so OnClosed always has one to end.
             activeTransaction.Commit();
+            activeTransaction.Dispose();
 
             activeTransaction = Application.DocumentManager.MdiActiveDocument.TransactionManager.StartTransaction();
             // Reopened for read; the save handlers call UpgradeOpen before writing.

@@ -87,9 +87,15 @@ namespace Underlay.Tests
                 Host.Click(form, "buttonBrowse");
                 Assert.Equal("other", Host.Find<ComboBox>(form, "comboBoxName").Text);
                 Host.OffScreenOk(form);
+            }, Host.Note(messages), form =>
+            {
+                Host.Click(form, "buttonBrowse");
+                Host.Find<ComboBox>(form, "comboBoxName").SelectedIndex = 1;
+                Assert.Equal("Cover", Host.Find<ListBox>(form, "ListBox").Text);
+                Host.Click(form, "btn_cancel");
             }, Host.Note(messages)))
-                output = Host.Run(null, "DWFATTACH", Plan, Path.GetDirectoryName(other), other, "QUIT");
-            Assert.Equal(new[] { "The file could not be read." }, messages);
+                output = Host.Run(null, "DWFATTACH", Plan, Path.GetDirectoryName(other), other, "DWFATTACH", Plan, Path.GetDirectoryName(other), "Esc", "QUIT");
+            Assert.Equal(new[] { "The file could not be read.", "The file could not be read." }, messages);
             Assert.Contains("[6] DwfReference other-Cover saved=" + other + " found=" + other + " position=(0,0,0) scale=25.4 ", output);
             Assert.Equal(new[] { "other-Cover" }, Host.Keys(typeof(DwfDefinition)));
         }
@@ -158,10 +164,16 @@ namespace Underlay.Tests
                 Assert.Equal("plan_1", Host.Find<TextBox>(form, "textBoxKey").Text);
                 Host.Find<TextBox>(form, "textBoxKey").Text = "planB";
                 Host.Click(form, "btn_ok");
-            }, form => Host.Click(form, "btn_ok"), form => Host.Click(form, "btn_cancel"), form => Host.Click(form, "btn_cancel")))
-                output = Host.Run(null, "DWFATTACH", Plan, "DWFATTACH", other, "DWFATTACH", other, "QUIT");
+            }, form => Host.Click(form, "btn_ok"), form => Host.Click(form, "btn_cancel"), form => Host.Click(form, "btn_cancel"),
+               form => Host.Click(form, "btn_cancel"), form =>
+            {
+                Assert.Equal(2, Host.Find<ListBox>(form, "ListBox").Items.Count);
+                Host.OffScreenOk(form);
+            }))
+                output = Host.Run(null, "DWFATTACH", Plan, "DWFATTACH", other, "DWFATTACH", other, "DWFATTACH", other, "QUIT");
             Assert.Contains("DwfReference planB-Ground floor saved=" + other, output);
-            Assert.Equal(2, Regex.Matches(output, "DwfReference").Count);
+            Assert.Contains("[8] DwfReference plan-Ground floor saved=" + Plan, output);
+            Assert.Equal(3, Regex.Matches(output, "DwfReference").Count);
             Assert.Equal(new[] { "plan-Ground floor", "planB-Ground floor" }, Host.Keys(typeof(DwfDefinition)));
         }
 
@@ -242,7 +254,7 @@ namespace Underlay.Tests
             Assert.Equal(new[]
             {
                 "off", "off", "on" + rectangle, "on" + rectangle, "off" + rectangle, "on" + polygon,
-                "off" + polygon, "on" + polygon, "off" + polygon, "off" + polygon, "off"
+                "off" + polygon, "on" + polygon, "off" + polygon, "on" + polygon, "off"
             }, Clips(output, "5"));
             Assert.Contains("Invalid clip boundary.", output);
         }

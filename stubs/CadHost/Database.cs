@@ -212,10 +212,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
+        /// <summary>A key that is not there throws, as in GetAt.</summary>
         public void Remove(string key)
         {
-            if (key != null)
-                m_entries.Remove(key);
+            GetAt(key);
+            m_entries.Remove(key);
         }
 
         public void SetName(string oldKey, string newKey)

@@ -195,8 +195,8 @@ namespace Autodesk.AutoCAD.Underlay
 				}
 			} while(jig.PromptState != ClipJigState.Done);
 
-			// Cancel restores the previous clip flag; an Error status falls through and tries
-			// to set whatever points were collected, and restores it if they are no boundary.
+			// Cancel restores the previous clip flag, and so do points that make no boundary; an
+			// Error status falls through and tries to set whatever points were collected.
 			if (result.Status == PromptStatus.Cancel)
 			{			
 				m_Ref.IsClipped = wasClipped;

@@ -244,7 +244,7 @@ namespace Autodesk.AutoCAD.Underlay
                 {
                     for (int intItem = 0; intItem < m_sheets.Length; intItem++)
                     {
-                        ((UnderlayItem)m_sheets[intItem]).Dispose();
+                        m_sheets[intItem].Dispose();
                     }
                 }
 
@@ -717,8 +717,6 @@ namespace Autodesk.AutoCAD.Underlay
         //           Point of Trivia, when OnLoad is executed SelectedIndex is not equal to -1.
         private void UpdateLabels()
         {
-            ResourceManager resources = new ResourceManager(typeof(AttachUnderlayDialog));
-
             // Update labelSavedPath and labelFoundIn to
             // store the path of the underlay and the
             // selected directory for relative paths
@@ -831,11 +829,8 @@ namespace Autodesk.AutoCAD.Underlay
                 if ((int)ex.ErrorStatus == 1203)
                 {
                     const int DetailsResourceString = 25726;
-                    int resourceId;
-                    string detailsString;
-
-                    resourceId = 25728;
-                    detailsString = Autodesk.AutoCAD.Internal.UnmanagedResource.LoadString(
+                    int resourceId = 25728;
+                    string detailsString = Autodesk.AutoCAD.Internal.UnmanagedResource.LoadString(
                         Autodesk.AutoCAD.Internal.UnmanagedResource.AcadResourceHandle, 
                         resourceId);
 
@@ -1246,8 +1241,7 @@ namespace Autodesk.AutoCAD.Underlay
                             list.Add(fileInfo);
                         }
 
-						string key = (string)kvp.Key;
-						m_existingUnderlayDefs.Add(key);
+						m_existingUnderlayDefs.Add((string)kvp.Key);
                     }
                 }
             }
@@ -1803,8 +1797,7 @@ namespace Autodesk.AutoCAD.Underlay
 		/// </summary>
 		private void ListBox_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			UnitsValue mUnit;
-			mUnit = AcadApp.DocumentManager.MdiActiveDocument.Database.Insunits;
+			UnitsValue mUnit = AcadApp.DocumentManager.MdiActiveDocument.Database.Insunits;
 
 			if (m_underlayDefType == typeof(DgnDefinition))
 			{
@@ -1975,8 +1968,7 @@ namespace Autodesk.AutoCAD.Underlay
                 SetUnitsInCurrentDefAndItem();
 
                 // Update the preview
-                UnitsValue mUnit;
-                mUnit = AcadApp.DocumentManager.MdiActiveDocument.Database.Insunits;
+                UnitsValue mUnit = AcadApp.DocumentManager.MdiActiveDocument.Database.Insunits;
 
                 if (mUnit != UnitsValue.Undefined)
                 {

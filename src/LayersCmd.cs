@@ -34,7 +34,7 @@ namespace Autodesk.AutoCAD.Underlay
 				// make sure its valid and if it is then show the dialog
 				if(dlg.Initialize(m_underlayId, underlayExtension))
 					Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dlg);
-			};
+			}
 		}
 	}
 }

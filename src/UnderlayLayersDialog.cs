@@ -269,7 +269,7 @@ namespace Autodesk.AutoCAD.Underlay
         /// Fires on ItemCheck, before the checked state changes, for both clicks and the context
         /// menu.
         /// </summary>
-        private void layerListView_ItemChecked(object sender, ItemCheckEventArgs e)
+        private void layerListView_ItemCheck(object sender, ItemCheckEventArgs e)
         {
             buttonApply.Enabled = true;
         }
@@ -391,7 +391,7 @@ namespace Autodesk.AutoCAD.Underlay
             this.layerListView.UseCompatibleStateImageBehavior = false;
             this.layerListView.View = System.Windows.Forms.View.Details;
             this.layerListView.ColumnClick += new System.Windows.Forms.ColumnClickEventHandler(this.layerListView_ColumnClick);
-            this.layerListView.ItemCheck += new System.Windows.Forms.ItemCheckEventHandler(this.layerListView_ItemChecked);
+            this.layerListView.ItemCheck += new System.Windows.Forms.ItemCheckEventHandler(this.layerListView_ItemCheck);
             // 
             // contextMenuStrip1
             // 

@@ -11,7 +11,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace Underlay.Tests
 {
-    /// <summary>The jobs of the plug-in, run through its commands at the host stand-in's command line.</summary>
+    /// <summary>What the plug-in does, run through its commands at the host stand-in's command line.</summary>
     public class CommandTests
     {
         private static readonly string Plan = Host.Sample("plan.dwf");

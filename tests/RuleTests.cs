@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Underlay.Tests
 {
-    /// <summary>The rules that the jobs rest on.</summary>
+    /// <summary>The rules that the commands rest on.</summary>
     public class RuleTests
     {
         [Fact]
